@@ -12,6 +12,17 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
+internal static class Program {
+    // No argument installs; /uninstall removes; /quiet does the same work without the window.
+    [STAThread]
+    static void Main(string[] args) {
+        SetupForm form = new SetupForm(Array.IndexOf(args, "/uninstall") >= 0);
+        // Off the UI thread, as the window runs it: the async download would wait on this one.
+        if (Array.IndexOf(args, "/quiet") >= 0) { Thread t = new Thread(form.Run); t.Start(); t.Join(); }
+        else Application.Run(form);
+    }
+}
+
 internal static class Cfg {
     public static string Ver = "2.0.21";
     public const string Site = "https://pet-app.example";
@@ -111,7 +122,7 @@ internal class SetupForm : Form {
         }));
     }
 
-    void Run() {
+    internal void Run() {
         try {
             if (uninstalling) DoUninstall(); else DoInstall();
         } catch (Exception e) {
