@@ -25,10 +25,12 @@ internal static class Program {
 
 internal static class Cfg {
     public static string Ver = "2.0.21";
-    public const string Site = "https://pet-app.example";
+    // NIBBLE_SITE and NIBBLE_GITHUB point the downloads at other hosts, such as a local stand-in.
+    public static readonly string Site = Environment.GetEnvironmentVariable("NIBBLE_SITE") ?? "https://pet-app.example";
+    public static readonly string GitHub = Environment.GetEnvironmentVariable("NIBBLE_GITHUB") ?? "https://github.com";
     public const string ElectronVer = "45.2.3";
     public const string ElectronSha = "489CD061908E697394B004298BF5FFD345C935D10E8CA197BA819F019AB2DEC0";
-    public const string RuntimeUrl = "https://github.com/example-dev/nibble/releases/download/win-runtime/nibble-runtime-win32-x64.zip";
+    public static readonly string RuntimeUrl = GitHub + "/example-dev/nibble/releases/download/win-runtime/nibble-runtime-win32-x64.zip";
     // The file list is built in, and refreshed from the site (install-files.txt) on every install.
     public static string[][] Files = new string[][] {
         new string[]{"/app/package.json", "package.json"},
@@ -165,7 +167,7 @@ internal class SetupForm : Form {
         if (!prebuilt) {
             if (!(File.Exists(ezip) && Sha256(ezip).Equals(Cfg.ElectronSha, StringComparison.OrdinalIgnoreCase))) {
                 Say("Downloading the runtime (Electron " + Cfg.ElectronVer + ", ~110 MB) from GitHub…");
-                Download("https://github.com/electron/electron/releases/download/v" + Cfg.ElectronVer + "/electron-v" + Cfg.ElectronVer + "-win32-x64.zip", ezip, true);
+                Download(Cfg.GitHub + "/electron/electron/releases/download/v" + Cfg.ElectronVer + "/electron-v" + Cfg.ElectronVer + "-win32-x64.zip", ezip, true);
                 if (!Sha256(ezip).Equals(Cfg.ElectronSha, StringComparison.OrdinalIgnoreCase)) {
                     try { File.Delete(ezip); } catch { }
                     throw new Exception("Runtime checksum did not match. Nothing was installed.");

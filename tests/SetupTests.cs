@@ -7,7 +7,35 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-public class SetupTests {
+// Starts the stand-in site (a copy under the scratch HOME) and points Nibble Setup at it,
+// with stubs/ on PATH and a working folder that holds the stand-in tar.exe.
+public sealed class StandIns : IDisposable {
+    public readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
+    public readonly string Site = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "site");
+    readonly Process server;
+
+    public StandIns() {
+        if (!Environment.GetEnvironmentVariable("HOME").StartsWith(Path.GetTempPath())) throw new Exception("Run the tests with HOME in a scratch folder (see README).");
+        server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Stubs, "site.py") + "\" \"" + Site + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+        string url = server.StandardOutput.ReadLine();
+        Environment.SetEnvironmentVariable("NIBBLE_SITE", url);
+        Environment.SetEnvironmentVariable("NIBBLE_GITHUB", url);
+        Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+        string work = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "work");
+        Directory.CreateDirectory(work);
+        File.Copy(Path.Combine(Stubs, "tar.exe"), Path.Combine(work, "tar.exe"), true);
+        Directory.SetCurrentDirectory(work);
+    }
+
+    public void Dispose() { server.Kill(); }
+}
+
+public class SetupTests : IClassFixture<StandIns> {
+    readonly StandIns stand;
+    public SetupTests(StandIns s) { stand = s; }
+
+    string SiteFile(string rel) { return Path.Combine(stand.Site, rel); }
+    const string RuntimeSha = "example-dev/nibble/releases/download/win-runtime/nibble-runtime-win32-x64.zip.sha256";
 
     // Shows the form as Main does and closes it once the run has finished; returns its log.
     static string RunWindow(SetupForm form) {
@@ -20,6 +48,14 @@ public class SetupTests {
         return log.Text;
     }
 
+    // Runs with one site file changed, then puts it back.
+    string RunInstallWith(string rel, string content) {
+        string keep = File.ReadAllText(SiteFile(rel));
+        File.WriteAllText(SiteFile(rel), content);
+        try { return RunWindow(new SetupForm(false)); }
+        finally { File.WriteAllText(SiteFile(rel), keep); }
+    }
+
     [Fact]
     public void ParseListKeepsVersionAndGoodEntriesOnly() {
         string ver;
@@ -27,6 +63,36 @@ public class SetupTests {
         Assert.Equal("3.1.4", ver);
         Assert.Single(list);
         Assert.Equal(new[] { "/app/a.js", "src/a.js" }, list[0]);
+    }
+
+    [Fact]
+    public void InstallFetchesRuntimeAndAppFilesFromTheSite() {
+        string log = RunWindow(new SetupForm(false));
+        Assert.Contains("Installing Nibble 2.0.22 (18 files)", log);
+        Assert.Contains("Download verified (SHA-256 OK)", log);
+        Assert.True(File.Exists(Paths.Exe));
+        Assert.False(File.Exists(Path.Combine(Paths.Dir, "resources/default_app.asar")));
+        foreach (string line in File.ReadAllLines(SiteFile("install-files.txt")).Skip(1)) {
+            string[] parts = line.Split(' ');
+            Assert.Equal(File.ReadAllText(SiteFile(parts[0].Substring(1))), File.ReadAllText(Path.Combine(Paths.App, parts[1])));
+        }
+    }
+
+    [Fact]
+    public void BadRuntimeChecksumFallsBackToElectronAndRefusesIt() {
+        Directory.CreateDirectory(Paths.Dir);
+        File.WriteAllText(Path.Combine(Paths.Dir, "earlier.txt"), "earlier install");
+        string log = RunInstallWith(RuntimeSha, new string('0', 64));
+        Assert.Contains("That download didn't check out; using the standard runtime instead.", log);
+        Assert.Contains("Something went wrong: Runtime checksum did not match. Nothing was installed.", log);
+        Assert.Equal("earlier install", File.ReadAllText(Path.Combine(Paths.Dir, "earlier.txt")));
+    }
+
+    [Fact]
+    public void ShortSiteListFallsBackToTheBuiltInList() {
+        string log = RunInstallWith("install-files.txt", "version 2.0.23\n/app/package.json package.json\n");
+        Assert.Contains("Installing Nibble 2.0.23 (18 files)", log);
+        Assert.True(File.Exists(Path.Combine(Paths.App, "src/renderer/social-draw.js")));
     }
 
     [Fact]

@@ -1,0 +1,1 @@
+// Placeholder for Nibble's src/nowPlaying.js: the Electron app is not rebuilt here
