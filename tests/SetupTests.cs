@@ -114,4 +114,30 @@ public class SetupTests : IClassFixture<StandIns> {
         Assert.True(keptOpen);
         Assert.Contains("Nibble has been removed.", log);
     }
+
+    [Fact]
+    public void QuietUninstallRemovesOnlyNibble() {
+        Directory.CreateDirectory(Paths.App);
+        File.WriteAllText(Paths.Exe, "runtime");
+        Directory.CreateDirectory(Paths.Menu);
+        Directory.CreateDirectory(Path.GetDirectoryName(Paths.Desk));
+        File.WriteAllText(Paths.Desk, "shortcut");
+        Directory.CreateDirectory(Paths.AppData);
+        using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Paths.UninKey)) k.SetValue("DisplayName", "Nibble");
+        using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Paths.RunKey)) {
+            k.SetValue("Nibble", "\"C:\\Users\\me\\AppData\\Local\\Programs\\Nibble\\Nibble.exe\"");
+            k.SetValue("Other", "C:\\Other\\other.exe");
+        }
+
+        typeof(SetupForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "/uninstall", "/quiet" } });
+
+        string programs = Path.GetDirectoryName(Paths.Dir.Replace('\\', '/'));
+        for (int i = 0; i < 100 && Directory.GetDirectories(programs, "Nibble*").Length > 0; i++) Thread.Sleep(100);
+        Assert.Empty(Directory.GetDirectories(programs, "Nibble*"));
+        Assert.False(Directory.Exists(Paths.Menu));
+        Assert.False(File.Exists(Paths.Desk));
+        Assert.False(Directory.Exists(Paths.AppData));
+        Assert.Null(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Paths.UninKey));
+        using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Paths.RunKey)) Assert.Equal(new[] { "Other" }, k.GetValueNames());
+    }
 }
