@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in for Nibble's site and for the two release downloads on GitHub, served on 127.0.0.1.
-Usage: site.py DIR [PORT]. Copies site/ into DIR, zips runtime/ (with its .sha256) and electron/
+Usage: site.py DIR. Copies site/ into DIR, zips runtime/ (with its .sha256) and electron/
 to the paths of Cfg.RuntimeUrl and the Electron URL, prints the address, then serves DIR."""
 import functools, hashlib, http.server, os, shutil, sys, zipfile
 
@@ -27,6 +27,6 @@ class Quiet(http.server.SimpleHTTPRequestHandler):
     def log_message(self, *args):
         pass
 
-server = http.server.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 0), functools.partial(Quiet, directory=root))
+server = http.server.ThreadingHTTPServer(("127.0.0.1", 0), functools.partial(Quiet, directory=root))
 print("http://127.0.0.1:%d" % server.server_port, flush=True)
 server.serve_forever()

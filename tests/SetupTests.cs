@@ -11,17 +11,18 @@ using Xunit;
 // with stubs/ on PATH and a working folder that holds the stand-in tar.exe.
 public sealed class StandIns : IDisposable {
     public readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
-    public readonly string Site = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "site");
+    static readonly string Home = Environment.GetEnvironmentVariable("HOME");
+    public readonly string Site = Path.Combine(Home, "site");
     readonly Process server;
 
     public StandIns() {
-        if (!Environment.GetEnvironmentVariable("HOME").StartsWith(Path.GetTempPath())) throw new Exception("Run the tests with HOME in a scratch folder (see README).");
+        if (!Home.StartsWith(Path.GetTempPath())) throw new Exception("Run the tests with HOME in a scratch folder (see README).");
         server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Stubs, "site.py") + "\" \"" + Site + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
         string url = server.StandardOutput.ReadLine();
         Environment.SetEnvironmentVariable("NIBBLE_SITE", url);
         Environment.SetEnvironmentVariable("NIBBLE_GITHUB", url);
         Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
-        string work = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "work");
+        string work = Path.Combine(Home, "work");
         Directory.CreateDirectory(work);
         File.Copy(Path.Combine(Stubs, "tar.exe"), Path.Combine(work, "tar.exe"), true);
         Directory.SetCurrentDirectory(work);
