@@ -319,6 +319,7 @@ internal class SetupForm : Form {
             psi.RedirectStandardError = true;
             psi.EnvironmentVariables["ELECTRON_RUN_AS_NODE"] = "1";
             using (Process p = Process.Start(psi)) {
+                p.BeginOutputReadLine();   // drain stdout too, or a chatty brand.js blocks on a full pipe
                 string err = p.StandardError.ReadToEnd();
                 p.WaitForExit(120000);
                 if (p.ExitCode != 0 && err.Length > 0) Say("  " + err.Trim());
