@@ -489,7 +489,9 @@ internal class SetupForm : Form {
         string old = dir + ".old-" + DateTime.Now.Ticks;
         try { Directory.Move(dir, old); dir = old; } catch { }
         string cmd = "/c ping 127.0.0.1 -n 3 >nul & rmdir /s /q \"" + dir + "\"";
-        try { Process.Start(new ProcessStartInfo { FileName = "cmd.exe", Arguments = cmd, WindowStyle = ProcessWindowStyle.Hidden, CreateNoWindow = true, UseShellExecute = false }); } catch { }
+        AppDomain.CurrentDomain.ProcessExit += delegate {
+            try { Process.Start(new ProcessStartInfo { FileName = "cmd.exe", Arguments = cmd, WindowStyle = ProcessWindowStyle.Hidden, CreateNoWindow = true, UseShellExecute = false }); } catch { }
+        };
     }
 
     protected override void OnFormClosing(FormClosingEventArgs e) {

@@ -130,7 +130,8 @@ public class SetupTests : IClassFixture<StandIns> {
             k.SetValue("Other", "C:\\Other\\other.exe");
         }
 
-        typeof(SetupForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "/uninstall", "/quiet" } });
+        // In its own process, as the registry entry runs it: the folder goes once it has exited.
+        Process.Start(new ProcessStartInfo("mono", "\"" + typeof(SetupForm).Assembly.Location + "\" /uninstall /quiet") { UseShellExecute = false }).WaitForExit();
 
         string programs = Path.GetDirectoryName(Paths.Dir.Replace('\\', '/'));
         for (int i = 0; i < 100 && Directory.GetDirectories(programs, "Nibble*").Length > 0; i++) Thread.Sleep(100);
